@@ -21,8 +21,8 @@ namespace Registration
 			bool sent = false;
 			try
 			{
-				com.teltatix.webservices.ActRegServices services = new Registration.com.teltatix.webservices.ActRegServices();
-				com.teltatix.webservices.CSLACredentials credentials = new Registration.com.teltatix.webservices.CSLACredentials();
+				com.teltatix.webservices.ActRegServices services = new com.teltatix.webservices.ActRegServices();
+				com.teltatix.webservices.CSLACredentials credentials = new com.teltatix.webservices.CSLACredentials();
 				credentials.UserName = "YOUR_USERNAME";
 				credentials.Password = "YOUR_PASSWORD";
 				services.CSLACredentialsValue = credentials;
