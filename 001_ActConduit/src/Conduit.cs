@@ -48,9 +48,7 @@ namespace ActConduit
                 ActivityRecord actRec = (ActivityRecord)maps.ActivityData[id];
                 if (actRec == null)
                 {
-                    // A rebound ID missing from ActivityData ends the whole pass, skipping the
-                    // remaining queued activities and the DatabaseClose call below.
-                    return;
+                    continue;
                 }
                 ArrayList actContacts = maps.ActivityContacts[id] as ArrayList;
                 actRec.ActivityContacts = actContacts;                        
@@ -82,7 +80,7 @@ namespace ActConduit
                         if ((Guid)actContacts[0] == maps.MyContactID || (Guid)actContacts[0] == maps.MyUserID)
                         {
                             if (actRec.OrganizeUserId != maps.MyContactID && actRec.OrganizeUserId != Guid.Empty && 
-                                actRec.SourceId < 1 && actRec.SourceId > 3)
+                                actRec.SourceId < 1 || actRec.SourceId > 3)
                             {
                                 palmSync.RecordDeleteHH(actRec);
                                 continue;
@@ -316,7 +314,7 @@ namespace ActConduit
             {
                 type = currentEntity;
                 currentAction = action = EntityAction.Delete;
-                currentRecord.PalmOSID = logRec.PalmRecordID;
+                currentRecord.PalmOSID = currentRecPalmID;
      
                 palmSync.RecordDeleteAct(currentRecord);
                 EntityID = currentRecord.ActRecordID;
@@ -2068,7 +2066,7 @@ namespace ActConduit
                         ArrayList noteList = maps.ContactNotes[currentRecord.ActRecordID] as ArrayList;
                         foreach (Guid nID in noteList)
                         {
-                            syncBase.DeleteFromRelMap(ref maps.ContactNotes, nID, currentRecord.ActRecordID);
+                            syncBase.DeleteFromRelMap(ref maps.NoteContacts, nID, currentRecord.ActRecordID);
                             if (!maps.ForceModifiedNotes.Contains(nID))
                             {
                                 maps.ForceModifiedNotes.Add(nID, null);
@@ -2350,9 +2348,7 @@ namespace ActConduit
 
             if (actRec.ActivityContacts.Count == 0)
             {
-                // This condition is true for every SourceId, so any activity with no contacts is
-                // given the user's own contact.
-                if (actRec.SourceId >= 1 || actRec.SourceId <= 3)
+                if (actRec.SourceId >= 1 && actRec.SourceId <= 3)
                 {
                     actRec.ActivityContacts.Add(maps.MyContactID);
                 }
@@ -2870,9 +2866,9 @@ namespace ActConduit
                 {
                     maps.CompanyData [currentRecord.ActRecordID] = currentRecord;
 
-					if (maps.ContactCompanys.Contains(compRec.ActRecordID))
+					if (maps.CompanyStaticContacts.Contains(compRec.ActRecordID))
                     {
-                        ArrayList compArray = (ArrayList)maps.ContactCompanys[compRec.ActRecordID];
+                        ArrayList compArray = (ArrayList)maps.CompanyStaticContacts[compRec.ActRecordID];
                         for (int i = 0; i < compArray.Count; i++)
                         {
                             Guid conID = (Guid) compArray[i];
@@ -2979,7 +2975,7 @@ namespace ActConduit
                     compCritRec.CriteriaType = criteriaType;
                     compCritRec.ColumnEnum = colEnum;
                     
-                    if (colEnum < Act.Devices.Conduit.Config.Record.ContactRecord.NumDateCriteriaFields)
+                    if (colEnum < Act.Devices.Conduit.Config.Record.ContactRecord.NumDateCriteriaFields && colEnum != -1)
                     {
                         string fixedString = compCritRec.ValueString1;
                         ReFormatCriteriaDate(ref fixedString);
@@ -2993,7 +2989,7 @@ namespace ActConduit
                     compCritRec.CriteriaType = criteriaType;
                     compCritRec.ColumnEnum = colEnum;
                     
-                    if (colEnum < Act.Devices.Conduit.Config.Record.OpportunityRecord.NumDateCriteriaFields)
+                    if (colEnum < Act.Devices.Conduit.Config.Record.OpportunityRecord.NumDateCriteriaFields && colEnum != -1)
                     {
                         string fixedString = compCritRec.ValueString1;
                         ReFormatCriteriaDate(ref fixedString);
