@@ -113,14 +113,15 @@ namespace Act.Devices.Synchronization
 			currentEntity = type;
 			currentAction = action;
 			currentRecord = record;
+			EntityFromAPIDone();
 			ContactRecord contact = record as ContactRecord;
-			if (contact != null && action != EntityAction.Delete)
+			if (contact != null && currentAction != EntityAction.Delete)
 			{
-				// The contact writers take a contact's companies and groups from these maps.
+				// The contact writers take the desktop's contact, its companies and its groups from these maps.
+				maps.ContactData[contact.ActRecordID] = contact;
 				maps.ContactCompanys[contact.ActRecordID] = contact.ContactCompanys;
 				maps.ContactGroups[contact.ActRecordID] = contact.ContactGroups;
 			}
-			EntityFromAPIDone();
 		}
 
 		/// <summary>

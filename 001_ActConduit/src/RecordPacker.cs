@@ -42,7 +42,7 @@ namespace ActPalmSync
 						else
 						{
 							// A dummy write leaves the lists empty: their records may not be on the handheld yet.
-							ListWrite(w, (baseRec != null && baseRec.WriteDummy) ? new ArrayList() : (ArrayList)value, maps);
+							ListWrite(w, (value == null || (baseRec != null && baseRec.WriteDummy)) ? new ArrayList() : (ArrayList)value, maps);
 						}
 						break;
 				}
