@@ -1,10 +1,13 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Net;
 using System.Xml;
 using System.Text;
 using System.Reflection;
 using System.Resources;
 using Microsoft.Win32;
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
 namespace Registration
 {
 	class Registration
@@ -12,7 +15,17 @@ namespace Registration
 
 		public static bool ConnectionTest()
 		{
-			return true;
+			try
+			{
+				string url = ConfigurationManager.AppSettings["RegistrationServiceUrl"] ?? new com.teltatix.webservices.ActRegServices().Url;
+				WebRequest.Create(url).GetResponse().Close();
+				return true;
+			}
+			catch (WebException e)
+			{
+				// Any HTTP answer, even an error status, means the service answers.
+				return e.Response != null;
+			}
 		}  // end of ConnectionTest()
 
 		public static bool InternetRegister(string registrationInfo, out string errorMessage)
@@ -22,6 +35,8 @@ namespace Registration
 			try
 			{
 				com.teltatix.webservices.ActRegServices services = new com.teltatix.webservices.ActRegServices();
+				// The RegistrationServiceUrl appSettings value, when present, replaces the default address.
+				services.Url = ConfigurationManager.AppSettings["RegistrationServiceUrl"] ?? services.Url;
 				com.teltatix.webservices.CSLACredentials credentials = new com.teltatix.webservices.CSLACredentials();
 				credentials.UserName = "YOUR_USERNAME";
 				credentials.Password = "YOUR_PASSWORD";
