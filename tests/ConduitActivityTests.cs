@@ -72,14 +72,15 @@ public class ConduitActivityTests
 		Assert.Null(h.Handheld<ActivityRecord>(othersOrganised.ActRecordID));
 
 		// A write that leaves an activity outside sources 1 to 3 with no contact deletes it. A queued
-		// activity the desktop never gave (a Remove of an unknown one) doesn't stop the others being rebound.
+		// activity the desktop never gave (a Remove of an unknown one), met first, doesn't stop the others
+		// being rebound.
 		ActivityRecord emptied = Activity(5);
 		emptied.ActRecordID = emptied.ActivityId = withAnn.ActRecordID;
-		ActivityRecord rebound = Activity(1, notOnDesktop);
-		ActivityRecord unknown;
+		ActivityRecord rebound, unknown;
 		IEnumerator order;
 		do
 		{
+			rebound = Activity(1, notOnDesktop);
 			unknown = Activity(1, ann.ActRecordID);
 			Hashtable queue = new Hashtable();
 			queue.Add(rebound.ActRecordID, null);
