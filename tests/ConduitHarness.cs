@@ -113,17 +113,24 @@ class ConduitHarness
 	}
 
 	/// <summary>
-	/// The records of a handheld database, unpacked.
+	/// The records of a handheld database in the order they were made, unpacked.
 	/// </summary>
 	public ArrayList Database<T>(DBType db) where T : new()
 	{
 		ArrayList records = new ArrayList();
-		foreach (string file in Directory.GetFiles(Path.Combine(handheld, "AFP_" + db)))
+		int handle;
+		uint[] ids;
+		byte[] data;
+		HotSync.Handheld.DBOpen("AFP_" + db, out handle);
+		HotSync.Handheld.RecordIDs(handle, out ids);
+		foreach (uint id in ids)
 		{
+			HotSync.Handheld.RecordRead(handle, id, out data);
 			T rec = new T();
-			RecordPacker.Unpack(File.ReadAllBytes(file), rec, Maps);
+			RecordPacker.Unpack(data, rec, Maps);
 			records.Add(rec);
 		}
+		HotSync.Handheld.DBClose(handle);
 		return records;
 	}
 
