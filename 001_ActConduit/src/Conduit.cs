@@ -299,12 +299,12 @@ namespace ActConduit
             }
 
             // A record that was both created and deleted on the device since the last sync never
-            // reaches the desktop, so nothing is returned for it.
+            // reaches the desktop, so the next record is returned in its place.
             if (bTransNew)
             {                
                 if (bDel)
                 {
-                    return ConduitSyncStatus.NoData;
+                    return EntityToAPIHandler(out type, out action, out EntityID);
                 }
             }
 
