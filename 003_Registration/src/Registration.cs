@@ -7,7 +7,6 @@ using System.Text;
 using System.Reflection;
 using System.Resources;
 using Microsoft.Win32;
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
 namespace Registration
 {
 	class Registration

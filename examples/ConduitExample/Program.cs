@@ -48,7 +48,7 @@ namespace ConduitExample
 			conduit.Close();
 			HandheldPrint(folder);
 
-			Console.WriteLine("== The handheld user renames Ann, adds Bob to the group and adds a contact");
+			Console.WriteLine("== The handheld user renames Ann, puts her in the group and adds a contact");
 			Maps maps = Maps.Load(props.m_PathName);
 			PalmContact contacts = new PalmContact(props, maps, new ConduitConfig());
 			contacts.DatabaseOpen((int)DBType.CONTACT, eDBFamily.AFP, false);
