@@ -174,7 +174,7 @@ namespace Act.Devices.Synchronization
 			return ConduitSyncStatus.ProcessData;
 		}
 
-		public static string GetString(string name)
+		internal static string GetString(string name)
 		{
 			return res.GetString(name);
 		}
