@@ -62,14 +62,17 @@ public class ConduitActivityTests
 		ActivityRecord lostContact = Activity(1, notOnDesktop);
 		ActivityRecord othersOrganised = Activity(0, h.Me);
 		othersOrganised.OrganizeUserId = Guid.NewGuid();
+		ActivityRecord mine = Activity(5, h.Me);
 		h.Sync(EntityType.Contacts, EntityAction.New, h.MyContact(), EntityType.Contacts, EntityAction.New, ann,
 			EntityType.Activities, EntityAction.New, withAnn, EntityType.Activities, EntityAction.New, noContact,
-			EntityType.Activities, EntityAction.New, lostContact, EntityType.Activities, EntityAction.New, othersOrganised);
+			EntityType.Activities, EntityAction.New, lostContact, EntityType.Activities, EntityAction.New, othersOrganised,
+			EntityType.Activities, EntityAction.New, mine);
 
 		Assert.Equal(new object[] { ann.ActRecordID }, h.Handheld<ActivityRecord>(withAnn.ActRecordID).ActivityContacts.ToArray());
 		Assert.Equal(new object[] { h.Me }, h.Handheld<ActivityRecord>(noContact.ActRecordID).ActivityContacts.ToArray());
 		Assert.Null(h.Handheld<ActivityRecord>(lostContact.ActRecordID));
 		Assert.Null(h.Handheld<ActivityRecord>(othersOrganised.ActRecordID));
+		Assert.NotNull(h.Handheld<ActivityRecord>(mine.ActRecordID));
 
 		// A write that leaves an activity outside sources 1 to 3 with no contact deletes it. A queued
 		// activity the desktop never gave (a Remove of an unknown one), met first, doesn't stop the others

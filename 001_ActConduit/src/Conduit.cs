@@ -80,7 +80,7 @@ namespace ActConduit
                         if ((Guid)actContacts[0] == maps.MyContactID || (Guid)actContacts[0] == maps.MyUserID)
                         {
                             if (actRec.OrganizeUserId != maps.MyContactID && actRec.OrganizeUserId != Guid.Empty && 
-                                actRec.SourceId < 1 || actRec.SourceId > 3)
+                                (actRec.SourceId < 1 || actRec.SourceId > 3))
                             {
                                 palmSync.RecordDeleteHH(actRec);
                                 continue;
