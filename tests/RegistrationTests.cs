@@ -17,6 +17,7 @@ public class RegistrationTests : IDisposable
 
 	public RegistrationTests()
 	{
+		Registry.CurrentUser.DeleteSubKeyTree(KeyPath, false);
 		RegistryKey key = Registry.CurrentUser.CreateSubKey(KeyPath);
 		key.SetValue("company", "A&B");
 		key.SetValue("address", "1 Main St");
