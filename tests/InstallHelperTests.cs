@@ -7,7 +7,7 @@ using Xunit;
 
 public class InstallHelperTests : IDisposable
 {
-	const string Key = @"Software\ACT for Palm 2.0\Install";
+	static readonly string Key = PDAInstallDate.REG_KEY;
 
 	public InstallHelperTests()
 	{
