@@ -56,14 +56,17 @@ public class ConduitActivityTests
 	{
 		ConduitHarness h = new ConduitHarness();
 		ContactRecord ann = ConduitHarness.Contact("Ann", "Smith");
+		ContactRecord bob = ConduitHarness.Contact("Bob", "Baker");
 		Guid notOnDesktop = Guid.NewGuid();
 		ActivityRecord withAnn = Activity(1, ann.ActRecordID);
+		ActivityRecord withBob = Activity(0, bob.ActRecordID);
 		ActivityRecord noContact = Activity(2);
 		ActivityRecord lostContact = Activity(1, notOnDesktop);
 		ActivityRecord othersOrganised = Activity(0, h.Me);
 		othersOrganised.OrganizeUserId = Guid.NewGuid();
 		ActivityRecord mine = Activity(5, h.Me);
 		h.Sync(EntityType.Contacts, EntityAction.New, h.MyContact(), EntityType.Contacts, EntityAction.New, ann,
+			EntityType.Contacts, EntityAction.New, bob, EntityType.Activities, EntityAction.New, withBob,
 			EntityType.Activities, EntityAction.New, withAnn, EntityType.Activities, EntityAction.New, noContact,
 			EntityType.Activities, EntityAction.New, lostContact, EntityType.Activities, EntityAction.New, othersOrganised,
 			EntityType.Activities, EntityAction.New, mine);
@@ -97,5 +100,13 @@ public class ConduitActivityTests
 
 		Assert.Null(h.Handheld<ActivityRecord>(withAnn.ActRecordID));
 		Assert.Null(h.Handheld<ActivityRecord>(rebound.ActRecordID));
+
+		// Deleting its only contact deletes an activity; a written activity reaches the handheld as written.
+		ActivityRecord changed = Activity(3, h.Me);
+		changed.ActRecordID = changed.ActivityId = mine.ActRecordID;
+		h.Sync(EntityType.Contacts, EntityAction.Delete, bob, EntityType.Activities, EntityAction.Write, changed);
+
+		Assert.Null(h.Handheld<ActivityRecord>(withBob.ActRecordID));
+		Assert.Equal(3, h.Handheld<ActivityRecord>(mine.ActRecordID).SourceId);
 	}
 }

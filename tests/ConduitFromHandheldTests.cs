@@ -43,9 +43,12 @@ public class ConduitFromHandheldTests
 		h.Log(DBType.CONTACT, contact, bobID, Codes.CHANGE, "FIRSTNAME", 0, later);
 		h.Log(DBType.CONTACT, contact, bobID, Codes.DELETE, "FIRSTNAME", 0, later);
 		h.Log(DBType.CONTACT, contact, calID, Codes.CHANGE, "FIRSTNAME", 0, later);
-		h.Log(DBType.CONTACT, contact, danID, Codes.NEW, "FIRSTNAME", 0, later);
+		h.Log(DBType.CONTACT, contact, danID, Codes.NEW, "LASTNAME", 0, later);
+		h.Log(DBType.CONTACT, contact, danID, Codes.ADD_ID_MAP, "ContactGroups", (uint)maps.GuidToPalm[grp.ActRecordID], later);
 		h.Log(DBType.CONTACT, contact, danID, Codes.DELETE, "FIRSTNAME", 0, later);
 		h.Log(DBType.CONTACT, contact, eveID, Codes.NEW, "FIRSTNAME", 0, later);
+		// Bob's delete, read first, took his handheld ID out of the maps.
+		h.Log(DBType.ACTIVITY, typeof(ActivityRecord), actID, Codes.DELETE_ID_MAP, "ActivityContacts", bobID, later);
 		h.Log(DBType.ACTIVITY, typeof(ActivityRecord), actID, Codes.ADD_DATE_MAP, "ActivityClearedDates", (uint)(cleared - new DateTime(1904, 1, 1)).TotalSeconds, later);
 
 		ArrayList changes = h.Sync();
@@ -63,6 +66,9 @@ public class ConduitFromHandheldTests
 			Change(EntityType.Contacts, EntityAction.New, eve.ActRecordID),
 			Change(EntityType.Activities, EntityAction.Write, act.ActRecordID) }, got.ToArray());
 		Assert.Equal("New", ((ContactRecord)eve).LASTNAME);
+		// Eve carries none of Dan's changes, made and deleted before her.
+		Assert.Equal(1, eve.FieldChangeMap.Count);
+		Assert.Empty(eve.RelationActions);
 
 		ActBaseRecord annChange = (ActBaseRecord)((object[])changes[0])[2];
 		int lastName = Array.FindIndex(ActBaseRecord.DeviceFields(contact), f => f.Name == "LASTNAME");

@@ -47,6 +47,7 @@ public class ConduitOpportunityTests
 		OpportunityProductRecord first = Product(opp, 100), second = Product(opp, 250);
 		OpportunityRecord capped = Opportunity(ann.ActRecordID);
 		OpportunityProductRecord small = Product(capped, 5), tooMuch = Product(capped, Maps.MAX_UINT);
+		ann.ContactOpportunitys.AddRange(new Guid[] { opp.ActRecordID, capped.ActRecordID });
 		h.Sync(EntityType.Contacts, EntityAction.New, h.MyContact(), EntityType.Contacts, EntityAction.New, ann,
 			EntityType.OpportunityStages, EntityAction.New, proposal, EntityType.OpportunityStages, EntityAction.New, lead,
 			EntityType.OpportunityProcesses, EntityAction.New, process, EntityType.Opportunities, EntityAction.New, opp,
@@ -62,6 +63,16 @@ public class ConduitOpportunityTests
 		// The sum stops before it would reach MAX_UINT.
 		Assert.Equal(5, h.Handheld<OpportunityRecord>(capped.ActRecordID).TotalExtendedAmt);
 		Assert.Equal(new object[] { lead.ActRecordID, proposal.ActRecordID }, h.Handheld<ProcessRecord>(process.ActRecordID).STAGES.ToArray());
+
+		// A contact sent again keeps the opportunities that didn't change.
+		h.Sync(EntityType.Opportunities, EntityAction.Write, opp, EntityType.Contacts, EntityAction.Write, ann);
+		ArrayList annsOpportunities = h.Handheld<ContactRecord>(ann.ActRecordID).ContactOpportunitys;
+		Assert.Equal(2, annsOpportunities.Count);
+		Assert.Contains(capped.ActRecordID, annsOpportunities.ToArray());
+
+		// An opportunity deleted with its product leaves the handheld.
+		h.Sync(EntityType.OpportunityProducts, EntityAction.Delete, small, EntityType.Opportunities, EntityAction.Delete, capped);
+		Assert.Null(h.Handheld<OpportunityRecord>(capped.ActRecordID));
 	}
 
 	[Fact]
@@ -81,11 +92,12 @@ public class ConduitOpportunityTests
 		old.ActualCloseDate = DateTime.Today.AddDays(-31);
 		recent.StatusNum = 2;
 		recent.ActualCloseDate = DateTime.Today.AddDays(-30);
-		h.Sync(EntityType.Opportunities, EntityAction.Write, old, EntityType.Opportunities, EntityAction.Write, recent);
+		// A product that comes in the same sync doesn't bring the old one back, and the contact written then
+		// lists only the recent one.
+		h.Sync(EntityType.Opportunities, EntityAction.Write, old, EntityType.Opportunities, EntityAction.Write, recent,
+			EntityType.OpportunityProducts, EntityAction.New, Product(old, 10), EntityType.Contacts, EntityAction.Write, ann);
 		Assert.Null(h.Handheld<OpportunityRecord>(old.ActRecordID));
 		Assert.NotNull(h.Handheld<OpportunityRecord>(recent.ActRecordID));
-
-		h.Sync(EntityType.Contacts, EntityAction.Write, ann);
 		Assert.Equal(new object[] { recent.ActRecordID }, h.Handheld<ContactRecord>(ann.ActRecordID).ContactOpportunitys.ToArray());
 	}
 }

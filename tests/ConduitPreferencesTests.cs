@@ -21,7 +21,8 @@ public class ConduitPreferencesTests
 			list.PickListID = list.ActRecordID;
 			list.Name = listName;
 			entities.AddRange(new object[] { EntityType.PickListTable, EntityAction.New, list });
-			foreach (string itemName in new string[] { "Zulu " + listName, "Alpha " + listName })
+			// Largest Competitor has no items, so its database stays empty.
+			foreach (string itemName in listName == lists[1] ? new string[0] : new string[] { "Zulu " + listName, "Alpha " + listName })
 			{
 				PickListItemRecord item = ConduitHarness.New<PickListItemRecord>();
 				item.PickListID = list.PickListID;
@@ -39,7 +40,7 @@ public class ConduitPreferencesTests
 			{
 				names.Add(item.Name);
 			}
-			Assert.Equal(new object[] { "Alpha " + lists[i], "Zulu " + lists[i] }, names.ToArray());
+			Assert.Equal(i == 1 ? new object[0] : new object[] { "Alpha " + lists[i], "Zulu " + lists[i] }, names.ToArray());
 		}
 	}
 

@@ -118,9 +118,11 @@ namespace ActConduit
             int ct = 0;
             foreach (Guid oppID in maps.modifiedOpportunities.Keys)
             {   
-                // This assumes every key in modifiedOpportunities is still in opportunityData. A
-                // missing one gives a null oppRec and RecordWrite fails.
                 OpportunityRecord oppRec = (OpportunityRecord)maps.opportunityData[oppID];
+                if (oppRec == null)
+                {
+                    continue;
+                }
                 if (maps.OpportunityProducts.ContainsKey(oppID))
                 {
                     oppRec.Products = (ArrayList)maps.OpportunityProducts[oppID];
@@ -304,6 +306,7 @@ namespace ActConduit
             {                
                 if (bDel)
                 {
+                    currentRecord = (ActBaseRecord)Activator.CreateInstance(currentRecord.GetType());
                     return EntityToAPIHandler(out type, out action, out EntityID);
                 }
             }
@@ -571,9 +574,7 @@ namespace ActConduit
                     syncBase.DeleteFromRelMap(ref maps.ContactOpportunitys, contactID, oppId);
                 }
                 
-                // The list is read back after the deletions, because DeleteFromRelMap may have
-                // changed or dropped the entry. If the entry is gone this cast gives null and
-                // Count throws.
+                // The list is read back after the deletions, which may have emptied it.
                 conRec.ContactOpportunitys = (ArrayList)maps.ContactOpportunitys[contactID];
                 if (conRec.ContactOpportunitys.Count == 0)
                 {
@@ -719,8 +720,8 @@ namespace ActConduit
         }
 
         /// <summary>
-        /// Writes pick list items, one device database per pick list. The devices are picked in
-        /// sequence from PICKLIST_LEAD_ORIGIN onwards.
+        /// Writes pick list items, one device database per pick list, the one at the item's
+        /// AFPDBIndex from PICKLIST_LEAD_ORIGIN on.
         /// </summary>
         protected override void UpdatePickLists()
         {
@@ -735,8 +736,8 @@ namespace ActConduit
             currentDBID = DBType.PICKLIST_LEAD_ORIGIN;
 
             // The sort groups items by AFPDBIndex. Each new index closes the current database and
-            // moves currentDBID one step on, so the pick list DBType values must be consecutive
-            // and in the same order as the indexes.
+            // opens the one of that index, so the pick list DBType values must be consecutive and
+            // in the same order as the indexes.
             maps.PickListItemList.Sort(pickListItemSorter);
             IEnumerator listEnum = maps.PickListItemList.GetEnumerator();
             while (listEnum.MoveNext())
@@ -754,8 +755,8 @@ namespace ActConduit
                     if (firstRec == false)
                     {
                         palmSync.DatabaseClose();
-                        currentDBID++;
                     }
+                    currentDBID = DBType.PICKLIST_LEAD_ORIGIN + pickRec.AFPDBIndex;
                     PalmDatabaseOpenFromAPI();
                     lastItemIndex = pickRec.AFPDBIndex;
                 }
@@ -951,11 +952,12 @@ namespace ActConduit
             else if (logRec.TransCode == (byte)PalmLogRecord.TransactionCodes.DELETE_ID_MAP)
             {
                 string columnName = currentRecord.FieldNameGet((int)logRec.FieldID);
-                // Unlike the ADD_ID_MAP branch, this branch does not check that the device ID is
-                // in PalmToGuid before reading it.
-                Guid conID = (Guid)maps.PalmToGuid[logRec.RelContactID];
-                currentRecord.AddRelationAction(columnName, RelationAction.Remove, conID);
-                currentRecord.FieldChangeMap[(int)logRec.FieldID] = logRec.TimeStamp.ToUniversalTime();
+                if (maps.PalmToGuid.ContainsKey(logRec.RelContactID))
+                {
+                    Guid conID = (Guid)maps.PalmToGuid[logRec.RelContactID];
+                    currentRecord.AddRelationAction(columnName, RelationAction.Remove, conID);
+                    currentRecord.FieldChangeMap[(int)logRec.FieldID] = logRec.TimeStamp.ToUniversalTime();
+                }
             }
             else if (logRec.TransCode == (byte)PalmLogRecord.TransactionCodes.ADD_DATE_MAP)
             {
@@ -2506,6 +2508,7 @@ namespace ActConduit
                         {
                             maps.opportunityData.Add(currentRecord.ActRecordID, currentRecord);
                         }
+                        syncBase.AddToRelMaps(ref maps.ContactOpportunitys, ref maps.OpportunityContacts, oppRec.OpportunityContacts, currentRecord.ActRecordID);
                     }
                     break;
 

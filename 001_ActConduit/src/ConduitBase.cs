@@ -122,6 +122,11 @@ namespace Act.Devices.Synchronization
 				maps.ContactCompanys[contact.ActRecordID] = contact.ContactCompanys;
 				maps.ContactGroups[contact.ActRecordID] = contact.ContactGroups;
 			}
+			// ActivityReboundSync writes the queued activities from ActivityData.
+			if (record is ActivityRecord && currentAction == EntityAction.Write)
+			{
+				maps.ActivityData[record.ActRecordID] = record;
+			}
 		}
 
 		/// <summary>
@@ -129,12 +134,16 @@ namespace Act.Devices.Synchronization
 		/// </summary>
 		public void Close()
 		{
-			UpdateAllOrChangedContacts();
-			UpdateOpportunities();
-			UpdateOpportunityProcesses();
-			UpdatePickLists();
+			// The rebound passes go first, so the passes after them, the contact writers last, see what they
+			// wrote and deleted.
 			ActivityReboundSync();
 			OpportunityReboundSync();
+			// OpportunityReboundSync closed the database UpdateOpportunities opens again.
+			previousDBID = (DBType)(-1);
+			UpdateOpportunities();
+			UpdateOpportunityProcesses();
+			UpdateAllOrChangedContacts();
+			UpdatePickLists();
 			syncBase.LogClear();
 			maps.Save(rProps.m_PathName);
 			for (int i = 0; i < srFromAPI.Length; i++)

@@ -169,7 +169,8 @@ namespace ActPalmSync
 		}
 
 		/// <summary>
-		/// Removes id from the list that map holds for key, and drops the entry once its list is empty.
+		/// Removes id from the list that map holds for key; an emptied list stays, so that "none left" is told
+		/// apart from "no list".
 		/// </summary>
 		public void DeleteFromRelMap(ref Hashtable map, Guid key, Guid id)
 		{
@@ -179,10 +180,6 @@ namespace ActPalmSync
 				return;
 			}
 			list.Remove(id);
-			if (list.Count == 0)
-			{
-				map.Remove(key);
-			}
 		}
 
 		/// <summary>
