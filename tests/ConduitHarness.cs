@@ -90,11 +90,12 @@ class ConduitHarness
 	}
 
 	/// <summary>
-	/// The handheld copy of a desktop record, read through the saved maps; null when it isn't on the handheld.
+	/// The handheld copy of a desktop record, read through the saved maps or, to see IDs they no longer map,
+	/// an earlier sync's; null when it isn't on the handheld.
 	/// </summary>
-	public T Handheld<T>(Guid id) where T : new()
+	public T Handheld<T>(Guid id, Maps maps = null) where T : new()
 	{
-		Maps maps = Maps;
+		maps = maps ?? Maps;
 		if (!maps.GuidToPalm.Contains(id))
 		{
 			return default(T);

@@ -94,10 +94,11 @@ public class ConduitOpportunityTests
 		recent.ActualCloseDate = DateTime.Today.AddDays(-30);
 		// A product that comes in the same sync doesn't bring the old one back, and the contact written then
 		// lists only the recent one.
+		Maps before = h.Maps;
 		h.Sync(EntityType.Opportunities, EntityAction.Write, old, EntityType.Opportunities, EntityAction.Write, recent,
 			EntityType.OpportunityProducts, EntityAction.New, Product(old, 10), EntityType.Contacts, EntityAction.Write, ann);
 		Assert.Null(h.Handheld<OpportunityRecord>(old.ActRecordID));
 		Assert.NotNull(h.Handheld<OpportunityRecord>(recent.ActRecordID));
-		Assert.Equal(new object[] { recent.ActRecordID }, h.Handheld<ContactRecord>(ann.ActRecordID).ContactOpportunitys.ToArray());
+		Assert.Equal(new object[] { recent.ActRecordID }, h.Handheld<ContactRecord>(ann.ActRecordID, before).ContactOpportunitys.ToArray());
 	}
 }
