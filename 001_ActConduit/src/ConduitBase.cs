@@ -134,8 +134,8 @@ namespace Act.Devices.Synchronization
 		/// </summary>
 		public void Close()
 		{
-			// The rebound passes go first, so the passes after them, the contact writers last, see what they
-			// wrote and deleted.
+			// The rebound passes go first, so the opportunity and contact writers after them see what they wrote
+			// and deleted.
 			ActivityReboundSync();
 			OpportunityReboundSync();
 			// OpportunityReboundSync closed the database UpdateOpportunities opens again.
