@@ -38,12 +38,15 @@ public class ConduitOpportunityTests
 	{
 		ConduitHarness h = new ConduitHarness();
 		ContactRecord ann = ConduitHarness.Contact("Ann", "Smith");
+		ContactRecord bob = ConduitHarness.Contact("Bob", "Baker");
 		ProcessRecord process = ConduitHarness.New<ProcessRecord>();
 		process.PROCESSID = process.ActRecordID;
 		StageRecord proposal = Stage(process.PROCESSID, "Proposal", 2);
 		StageRecord lead = Stage(process.PROCESSID, "Lead", 1);
 		OpportunityRecord opp = Opportunity(ann.ActRecordID);
 		opp.StageID = proposal.STAGEID;
+		opp.OpportunityContacts.Add(bob.ActRecordID);
+		bob.ContactOpportunitys.Add(opp.ActRecordID);
 		OpportunityProductRecord first = Product(opp, 100), second = Product(opp, 250);
 		OpportunityRecord capped = Opportunity(ann.ActRecordID);
 		OpportunityProductRecord small = Product(capped, 5), tooMuch = Product(capped, Maps.MAX_UINT);
@@ -53,7 +56,7 @@ public class ConduitOpportunityTests
 			EntityType.OpportunityProcesses, EntityAction.New, process, EntityType.Opportunities, EntityAction.New, opp,
 			EntityType.OpportunityProducts, EntityAction.New, first, EntityType.OpportunityProducts, EntityAction.New, second,
 			EntityType.Opportunities, EntityAction.New, capped, EntityType.OpportunityProducts, EntityAction.New, small,
-			EntityType.OpportunityProducts, EntityAction.New, tooMuch);
+			EntityType.OpportunityProducts, EntityAction.New, tooMuch, EntityType.Contacts, EntityAction.New, bob);
 
 		OpportunityRecord onHH = h.Handheld<OpportunityRecord>(opp.ActRecordID);
 		Assert.Equal(350, onHH.TotalExtendedAmt);
@@ -73,6 +76,13 @@ public class ConduitOpportunityTests
 		// An opportunity deleted with its product leaves the handheld.
 		h.Sync(EntityType.OpportunityProducts, EntityAction.Delete, small, EntityType.Opportunities, EntityAction.Delete, capped);
 		Assert.Null(h.Handheld<OpportunityRecord>(capped.ActRecordID));
+
+		// A shared opportunity loses a deleted contact, and leaves the handheld with the last one.
+		Maps before = h.Maps;
+		h.Sync(EntityType.Contacts, EntityAction.Delete, bob);
+		Assert.Equal(new object[] { ann.ActRecordID }, h.Handheld<OpportunityRecord>(opp.ActRecordID, before).OpportunityContacts.ToArray());
+		h.Sync(EntityType.Contacts, EntityAction.Delete, ann);
+		Assert.Null(h.Handheld<OpportunityRecord>(opp.ActRecordID, before));
 	}
 
 	[Fact]

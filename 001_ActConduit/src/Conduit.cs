@@ -2086,7 +2086,7 @@ namespace ActConduit
                         foreach (Guid oID in oppList)
                         {                            
                             localOppRec = (OpportunityRecord)maps.opportunityData[oID];
-                            syncBase.DeleteFromRelMap(ref maps.OpportunityContacts, oID, currentRecord.ActRecordID);
+                            syncBase.DeleteFromRelMap(ref maps.OpportunityContacts, oID, saveRec.ActRecordID);
 
                             // The product database is opened and closed while this contact's
                             // opportunities are handled. currentDBID is set back to CONTACT and
@@ -2118,7 +2118,7 @@ namespace ActConduit
                             }
                             else if ((localOppRec != null) && (localOppRec.OpportunityContacts.Count > 1))
                             {
-                                ((OpportunityRecord)maps.opportunityData[oID]).OpportunityContacts.Remove(currentRecord.ActRecordID);
+                                ((OpportunityRecord)maps.opportunityData[oID]).OpportunityContacts.Remove(saveRec.ActRecordID);
                                 GenericPalmDatabaseOpen();
 
                                 if (maps.OpportunityProducts.ContainsKey(oID))
