@@ -813,8 +813,6 @@ namespace ActConduit
             // The counter is reset whenever the entity type changes from the previous call.
             if ((firstEntity == false) || (previousEntity != currentEntity))
             {
-                firstEntity = true;
-                previousEntity = currentEntity;
                 recordCount = 0;
             }            
 
@@ -1241,9 +1239,8 @@ namespace ActConduit
                 }
             }
 
-            // StreamWriter.Close is called without a null check here. This is safe only because
-            // the loop opens the log whenever it writes a contact.
-            if (WriteLog)
+            // With no contact written, the log was never opened.
+            if (WriteLog && srFromAPI[(int)currentDBID] != null)
             {
                 srFromAPI[(int)currentDBID].Close();
             }
@@ -2427,7 +2424,7 @@ namespace ActConduit
                             if (dID != maps.MyContactID && !newContacts.Contains(dID))
                             {
                                 newContacts.Add(dID);
-                                syncBase.AddToRelMaps(ref maps.ContactActivitys, ref maps.ActivityContacts, newContacts, dID);
+                                syncBase.AddToRelMaps(ref maps.ContactActivitys, ref maps.ActivityContacts, newContacts, currentRecord.ActRecordID);
                             }
                         }
                         maps.ActivityContacts[currentRecord.ActRecordID] = newContacts;

@@ -38,13 +38,13 @@ namespace ActConduit
 			Guid rightGuid = (Guid)y;
 			string csLeftKey="", csRightKey="";
 
-			if(m_ContactData.ContainsKey(leftGuid))
+			if(m_ContactData[leftGuid] != null)
 			{
 				leftCntRec = (ContactRecord)m_ContactData[leftGuid];
 				csLeftKey = leftCntRec.LASTNAME+leftCntRec.FIRSTNAME;
 			}
 
-			if(m_ContactData.ContainsKey(rightGuid))
+			if(m_ContactData[rightGuid] != null)
 			{
 				rightCntRec = (ContactRecord)m_ContactData[rightGuid];
 				csRightKey = rightCntRec.LASTNAME+rightCntRec.FIRSTNAME;
