@@ -16,6 +16,8 @@ using Act.Framework.Synchronization.Logger;
 
 using ActPalmSync;
 
+using HotSync;
+
 namespace ActConduit
 {  
 	public class Conduit : ConduitBase
@@ -252,14 +254,14 @@ namespace ActConduit
                 UpdateConflictCheckingMap(EntityID, logRec.FieldID, logRec.TimeStamp.ToUniversalTime());
                 if (PDAFileHelper.Trace != null)
                 {
-                    PDATrace.WriteLine("Modifying " + ((ActBaseRecord)currentRecord).GetType() + " Guid: " + EntityID.ToString() + " Field Id: " + logRec.FieldID + " Field Name: " + this.currentRecord.FieldNameGet((int)logRec.FieldID));
+                    PDATrace.WriteLine("Modifying " + currentRecord.GetType() + " Guid: " + EntityID.ToString() + " Field Id: " + logRec.FieldID + " Field Name: " + this.currentRecord.FieldNameGet((int)logRec.FieldID));
                 }
             }
             else if (bNew)
             {
                 if (PDAFileHelper.Trace != null)
                 {
-                    PDATrace.WriteLine("Creating " + ((ActBaseRecord)currentRecord).GetType() + " Guid: " + EntityID.ToString() + " Field Id: " + logRec.FieldID + " Field Name: " + this.currentRecord.FieldNameGet((int)logRec.FieldID));
+                    PDATrace.WriteLine("Creating " + currentRecord.GetType() + " Guid: " + EntityID.ToString() + " Field Id: " + logRec.FieldID + " Field Name: " + this.currentRecord.FieldNameGet((int)logRec.FieldID));
                 }
             }
         
@@ -283,14 +285,14 @@ namespace ActConduit
                         UpdateConflictCheckingMap(EntityID, logRec.FieldID, logRec.TimeStamp.ToUniversalTime());
                         if (PDAFileHelper.Trace != null)
                         {
-                            PDATrace.WriteLine("Modifying " + ((ActBaseRecord)currentRecord).GetType() + " Guid: " + EntityID.ToString() + " Field Id: " + logRec.FieldID + " Field Name: " + this.currentRecord.FieldNameGet((int)logRec.FieldID));
+                            PDATrace.WriteLine("Modifying " + currentRecord.GetType() + " Guid: " + EntityID.ToString() + " Field Id: " + logRec.FieldID + " Field Name: " + this.currentRecord.FieldNameGet((int)logRec.FieldID));
                         }
                     }
                     else if (bNew)
                     {
                         if (PDAFileHelper.Trace != null)
                         {
-                            PDATrace.WriteLine("Creating " + ((ActBaseRecord)currentRecord).GetType() + " Guid: " + EntityID.ToString() + " Field Id: " + logRec.FieldID + " Field Name: " + this.currentRecord.FieldNameGet((int)logRec.FieldID));
+                            PDATrace.WriteLine("Creating " + currentRecord.GetType() + " Guid: " + EntityID.ToString() + " Field Id: " + logRec.FieldID + " Field Name: " + this.currentRecord.FieldNameGet((int)logRec.FieldID));
                         }
                     }                    
                 }
@@ -361,7 +363,7 @@ namespace ActConduit
 		{
 			// Family 0 is the only family this conduit pushes contacts for. The other families
 			// return without writing anything.
-			if (currentFamily == 0)	// 0 is AFP
+			if (currentFamily == (int)Family.AFP)
 			{			
                 currentDBID = DBType.CONTACT;
 
@@ -432,7 +434,7 @@ namespace ActConduit
                 if (oppRec.StatusNum == 1 || oppRec.StatusNum == 2)
                 {
                     DateTime fixedDate = (oppRec.ActualCloseDate).Date;
-                    if (fixedDate.AddDays(30) < (DateTime.Today).Date)
+                    if (fixedDate.AddDays(30) < DateTime.Today)
                     {
                         bRemoveOpp = true;     
                     }
@@ -567,7 +569,7 @@ namespace ActConduit
 
             if (maps.ContactOpportunitys.Contains(contactID))
             {
-                IEnumerator en = ((Hashtable)maps.excludedOpportunities).GetEnumerator();
+                IEnumerator en = maps.excludedOpportunities.GetEnumerator();
                 while (en.MoveNext())
                 {
                     oppId = (Guid)((DictionaryEntry)en.Current).Key;
@@ -595,25 +597,22 @@ namespace ActConduit
             currentEntity = EntityType.OpportunityProducts;
             PalmDatabaseOpenFromAPI();
 
-            OpportunityProductRecord oppProdRec = null;
-            
             // Any exception stops the remaining products without reporting it, but the database is
             // still closed afterwards.
             try
             {
                 foreach (Guid prodID in productArray)
                 {
-                    uint prodID2 = 0;
+                    uint prodPalmID = 0;
                     if (maps.GuidToPalm.Contains(prodID))
                     {
-                        prodID2 = (uint)maps.GuidToPalm[prodID];
-                        oppProdRec = new OpportunityProductRecord();
-                        ActBaseRecord oppProdRec2 = oppProdRec;
+                        prodPalmID = (uint)maps.GuidToPalm[prodID];
+                        ActBaseRecord oppProdRec = new OpportunityProductRecord();
 
-                        int retInt = palmSync.RecordReadByID(prodID2, ref oppProdRec2);
+                        int retInt = palmSync.RecordReadByID(prodPalmID, ref oppProdRec);
                         if (retInt == 0)
                         {
-                            palmSync.RecordDeleteHH(oppProdRec2);
+                            palmSync.RecordDeleteHH(oppProdRec);
                         }
 
                         if (maps.opportunityProdData.Contains(prodID))
@@ -661,7 +660,7 @@ namespace ActConduit
 
         protected override void UpdateOpportunityProcesses()
         {
-            if (currentFamily == 0)	// 0 is AFP
+            if (currentFamily == (int)Family.AFP)
             {
                 currentDBID = DBType.PROCESS;
 
@@ -683,9 +682,9 @@ namespace ActConduit
                     {
                         // Stages are sorted with the comparer built on StageData before the
                         // process is written, so the device receives them in comparer order.
-                        CProcessStageRelationComparer dp = new CProcessStageRelationComparer(maps.StageData);
+                        CProcessStageRelationComparer sorter = new CProcessStageRelationComparer(maps.StageData);
                         procRec.STAGES = (ArrayList)maps.opportunityProcesses[procID];
-                        procRec.STAGES.Sort(dp);
+                        procRec.STAGES.Sort(sorter);
                     }
 
                     procRec.WriteDummy = false;
@@ -801,7 +800,7 @@ namespace ActConduit
         /// </summary>
         protected override void EntityFromAPIDone()
         {
-            if (currentFamily != 0)  // 0 is AFP
+            if (currentFamily != (int)Family.AFP)
             {
                 return;
             }
@@ -965,7 +964,7 @@ namespace ActConduit
                 // 10,000,000 turns them into .NET ticks. For example, a value of 86400 gives 2 Jan
                 // 1904.
                 DateTime palmDate1904 = new DateTime(1904, 1, 1);
-                DateTime date = new DateTime(logRec.RelContactID * (long)10000000 + palmDate1904.Ticks);
+                DateTime date = new DateTime(logRec.RelContactID * TimeSpan.TicksPerSecond + palmDate1904.Ticks);
                 currentRecord.AddDateArrayAction(columnName, RelationAction.Add, date);
                 currentRecord.FieldChangeMap[(int)logRec.FieldID] = logRec.TimeStamp.ToUniversalTime();
             }
@@ -974,7 +973,7 @@ namespace ActConduit
                 string columnName = currentRecord.FieldNameGet((int)logRec.FieldID);
 
                 DateTime palmDate1904 = new DateTime(1904, 1, 1);
-                DateTime date = new DateTime(logRec.RelContactID * (long)10000000 + palmDate1904.Ticks);
+                DateTime date = new DateTime(logRec.RelContactID * TimeSpan.TicksPerSecond + palmDate1904.Ticks);
                 currentRecord.AddDateArrayAction(columnName, RelationAction.Remove, date);
                 currentRecord.FieldChangeMap[(int)logRec.FieldID] = logRec.TimeStamp.ToUniversalTime();
             }
@@ -1002,8 +1001,7 @@ namespace ActConduit
                     Guid contactID = (Guid)de.Key;
                     if (!maps.ModifiedContacts.Contains(contactID))
                     {
-                        ContactRecord conRec = new ContactRecord();
-                        ActBaseRecord conBase = conRec;
+                        ActBaseRecord conBase = new ContactRecord();
                         uint contPalmID = 0;
                         if (maps.GuidToPalm.Contains(contactID))
                         {
@@ -1094,7 +1092,7 @@ namespace ActConduit
 
                     if (maps.ContactOpportunitys.ContainsKey(contactID))
                     {
-                        IEnumerator en = ((Hashtable)maps.excludedOpportunities).GetEnumerator();
+                        IEnumerator en = maps.excludedOpportunities.GetEnumerator();
                         Guid oppId;
                         while (en.MoveNext())
                         {
@@ -1207,7 +1205,7 @@ namespace ActConduit
                 
                 if (maps.ContactOpportunitys.ContainsKey(ourConID))
                 {
-                    IEnumerator en = ((Hashtable)maps.excludedOpportunities).GetEnumerator();
+                    IEnumerator en = maps.excludedOpportunities.GetEnumerator();
                     Guid oppId;
                     while (en.MoveNext())
                     {
@@ -1663,7 +1661,7 @@ namespace ActConduit
             int retCode = 0;
             int max_cust = 10;
             int max_cust_fields = 15;
-            int extraBytes = 0;
+            int extraSlots = 0;
 
             PreferencesRecord prefRec = new PreferencesRecord();
 
@@ -1680,9 +1678,9 @@ namespace ActConduit
                 syncBase.LogError("prefReadError", ex.Message, true);
             }
 
-            // 16387 is accepted along with 0 as a read result that still allows the preferences to
+            // NotFound is accepted along with 0 as a read result that still allows the preferences to
             // be written.
-            if (0 == retCode || 16387 == retCode)
+            if (0 == retCode || Handheld.NotFound == retCode)
             {
                 // A zero record size means the device has no preferences yet, so every field gets
                 // a starting value before the user-dependent fields below are set.
@@ -1858,15 +1856,15 @@ namespace ActConduit
     
                 // Exactly max_cust (10) tab slots are always written. For example, 7 custom tabs
                 // give 7 real indexes and 3 entries of -1, while 12 tabs keep only the first 10.
-                extraBytes = max_cust - Config.customTabFieldDefs.Count;
-                if (extraBytes >= 0)
+                extraSlots = max_cust - Config.customTabFieldDefs.Count;
+                if (extraSlots >= 0)
                 {						
                     foreach (FieldDef tabField in Config.customTabFieldDefs)
                     {						
                         syncBase.IntSet(tabField.IndexInRec);
                     }
 					
-                    for(int i = 0; i < extraBytes; i++)
+                    for(int i = 0; i < extraSlots; i++)
                     {						
                         syncBase.IntSet(-1); 
                     }
@@ -1880,7 +1878,7 @@ namespace ActConduit
                     }
                 }
 
-                if (extraBytes >= 0)
+                if (extraSlots >= 0)
                 {						
                     foreach (FieldDef tabField in Config.customTabFieldDefs)
                     {
@@ -1892,7 +1890,7 @@ namespace ActConduit
                         syncBase.LabelSet(stabName);
                     }
 
-                    for (int i = 0; i < extraBytes; i++)
+                    for (int i = 0; i < extraSlots; i++)
                     {
                         syncBase.LabelSet("<none>");
                     }
@@ -1912,8 +1910,8 @@ namespace ActConduit
                 }
 
                 // The same padding or truncation applies to the 15 custom field labels.
-                extraBytes = max_cust_fields - Config.customFieldDefs.Count;
-                if (extraBytes >= 0)
+                extraSlots = max_cust_fields - Config.customFieldDefs.Count;
+                if (extraSlots >= 0)
                 {
                     foreach (FieldDef prefField in Config.customFieldDefs)
                     {
@@ -1925,7 +1923,7 @@ namespace ActConduit
                         syncBase.LabelSet(sfieldName);
                     }
 
-                    for (int i = 0; i < extraBytes; i++)
+                    for (int i = 0; i < extraSlots; i++)
                     {
                         syncBase.LabelSet("<none>");
                     }
@@ -2939,17 +2937,15 @@ namespace ActConduit
                     break;
             }
             
-            GroupCriteriaRecord modRec = (GroupCriteriaRecord)currentRecord;            
-         
             // Criteria are keyed by query ID. Any existing entry is removed first, and it is added
             // back unless the action is a delete.
-            if (maps.GroupCriteria.Contains (modRec.GroupQueryID))
+            if (maps.GroupCriteria.Contains (gcRec.GroupQueryID))
             {
-                maps.GroupCriteria.Remove(modRec.GroupQueryID);
+                maps.GroupCriteria.Remove(gcRec.GroupQueryID);
             }            
             if (currentAction != EntityAction.Delete)
             {
-                maps.GroupCriteria.Add(modRec.GroupQueryID, modRec);
+                maps.GroupCriteria.Add(gcRec.GroupQueryID, gcRec);
             }
         }
         
@@ -3002,15 +2998,13 @@ namespace ActConduit
                     break;
             }
             
-            CompanyCriteriaRecord modRec = (CompanyCriteriaRecord)currentRecord;            
-         
-            if (maps.CompanyCriteria.Contains (modRec.CompanyQueryID))
+            if (maps.CompanyCriteria.Contains (compCritRec.CompanyQueryID))
             {
-                maps.CompanyCriteria.Remove(modRec.CompanyQueryID);
+                maps.CompanyCriteria.Remove(compCritRec.CompanyQueryID);
             }            
             if (currentAction != EntityAction.Delete)
             {
-                maps.CompanyCriteria.Add(modRec.CompanyQueryID, modRec);
+                maps.CompanyCriteria.Add(compCritRec.CompanyQueryID, compCritRec);
             }
         }
         
@@ -3036,24 +3030,24 @@ namespace ActConduit
         
         protected void HandlePickListFromAPI()
         {
-            PickListRecord picRec = (PickListRecord)currentRecord;
+            PickListRecord listRec = (PickListRecord)currentRecord;
             // Only pick lists named in PickListsNeeded are kept. Their device database index is
             // carried on to their items.
-            if (PickListsNeeded.Contains(picRec.Name))
+            if (PickListsNeeded.Contains(listRec.Name))
             {
-                picRec.AFPDBIndex = (int)PickListsNeeded[picRec.Name];
-                maps.PickListData.Add(picRec.PickListID, picRec);
+                listRec.AFPDBIndex = (int)PickListsNeeded[listRec.Name];
+                maps.PickListData.Add(listRec.PickListID, listRec);
             }
         }
         
         protected void HandlePickListItemFromAPI()
         {
-            PickListItemRecord picRec = (PickListItemRecord)currentRecord;
-            if (maps.PickListData.Contains(picRec.PickListID))
+            PickListItemRecord pickRec = (PickListItemRecord)currentRecord;
+            if (maps.PickListData.Contains(pickRec.PickListID))
             {
-                PickListRecord pickRec = (PickListRecord)maps.PickListData[picRec.PickListID];
-                picRec.AFPDBIndex = pickRec.AFPDBIndex;
-                maps.PickListItemList.Add(picRec);
+                PickListRecord listRec = (PickListRecord)maps.PickListData[pickRec.PickListID];
+                pickRec.AFPDBIndex = listRec.AFPDBIndex;
+                maps.PickListItemList.Add(pickRec);
             }
         }
 
@@ -3101,8 +3095,8 @@ namespace ActConduit
                         // Dynamic membership is rebuilt from the group's criteria in sorter order,
                         // and entries with an empty key or another record type are skipped.
                         groupRec.DynamicMembership.Clear();
-                        GroupCriteriaSorter dp = new GroupCriteriaSorter();
-                        criteriaArray.Sort(dp);
+                        GroupCriteriaSorter sorter = new GroupCriteriaSorter();
+                        criteriaArray.Sort(sorter);
                         foreach (GroupCriteriaRecord gcRec in criteriaArray)
                         {
                             groupRec.DynamicMembership.Add(gcRec.GroupQueryID);
@@ -3171,19 +3165,19 @@ namespace ActConduit
                                     de2.Value.GetType() == typeof(CompanyCriteriaRecord)
                                     )
                             {
-                                CompanyCriteriaRecord gcRec = (CompanyCriteriaRecord)de2.Value;
-                                if (gcRec.CompanyID == tempGuid)
+                                CompanyCriteriaRecord compCritRec = (CompanyCriteriaRecord)de2.Value;
+                                if (compCritRec.CompanyID == tempGuid)
                                 {
-                                    criteriaArray.Add(gcRec);
+                                    criteriaArray.Add(compCritRec);
                                 }
                             }                            
                         }
                         compRec.DynamicMembership.Clear();
-                        CompanyCriteriaSorter dp = new CompanyCriteriaSorter();
-                        criteriaArray.Sort(dp);
-                        foreach (CompanyCriteriaRecord gcRec in criteriaArray)
+                        CompanyCriteriaSorter sorter = new CompanyCriteriaSorter();
+                        criteriaArray.Sort(sorter);
+                        foreach (CompanyCriteriaRecord compCritRec in criteriaArray)
                         {
-                            compRec.DynamicMembership.Add(gcRec.CompanyQueryID);
+                            compRec.DynamicMembership.Add(compCritRec.CompanyQueryID);
                         }
 
                         compRec.WriteDummy = false;
