@@ -81,7 +81,7 @@ namespace Registration
 
 				System.IO.MemoryStream o;
 				o = new MemoryStream(40960);  // kDataSize ... 40k
-				o.Seek(System.Convert.ToInt64(0), System.IO.SeekOrigin.Begin);
+				o.Seek(0, System.IO.SeekOrigin.Begin);
 				Encoding enc = System.Text.Encoding.UTF8;
 
 				XmlTextWriter w = new XmlTextWriter(o, enc);
@@ -147,7 +147,7 @@ namespace Registration
 				w.Flush();
 
 				// Rewinds the stream so the reader starts at the beginning of what was written.
-				o.Position = System.Convert.ToInt64(0);
+				o.Position = 0;
 
 				{
 					TextReader tr = new StreamReader(o);  // this is used to read what was written
